@@ -230,7 +230,7 @@ namespace SOLNOTEC.Devices
             double usageToday;
             double usageMonth;
 
-            Unit.Owner.UpdateWaterUsage(ID, liters, out usageToday, out usageMonth);
+            Unit.Owner.energy(ID, liters, out usageToday, out usageMonth);
 
             waterMeter.usageToday = Math.Round(usageToday * cGallonsPerM3, 1);
             waterMeter.usageMonth = Math.Round(usageMonth * cGallonsPerM3, 1);

@@ -1,7 +1,7 @@
 /*
  * Represents a HomeWizard unit's switchable socket as a relay device identified by the unit's
  * serial. Status arrives through UpdateSwitchState, which applies the on state and the lock state
- * independently. setClose and setOpen send true and false to the unit's setASwitchState without
+ * independently. setClose and setOpen send true and false to the unit's setV1Api without
  * changing local state here, so isOn follows only the next status update.
  */
 using Newtonsoft.Json.Linq;
@@ -70,12 +70,12 @@ namespace SOLNOTEC.Devices
         public override void setClose()
         {
             onConsole?.Invoke("setClose " + ID);
-            Unit.setASwitchState(true);
+            Unit.setV1Api(true);
         }
         public override void setOpen()
         {
             onConsole?.Invoke("setOpen " + ID);
-            Unit.setASwitchState(false);
+            Unit.setV1Api(false);
         }
 
     }

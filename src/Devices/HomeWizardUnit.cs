@@ -380,13 +380,13 @@ namespace SOLNOTEC.Devices
             if (answeredV2) setHasV2(true);
             // With an unchanged address and port, the existing connections stay. Otherwise both
             // are rebuilt, each child device gets the new address, and a paired unit is passed to
-            // Owner.fpz.
+            // Owner.setToken.
             if (address == Address && port == Port) return;
             setAddress(address);
             setPort(port);
             recreateConnections();
             foreach (SOLNOTECBaseDevice d in Devices) d.Address = address;
-            if (isPaired) Owner.fpz(this);
+            if (isPaired) Owner.setToken(this);
         }
 
         // ── Token ───────────────────────────────────────────────────────────────
@@ -471,10 +471,10 @@ namespace SOLNOTEC.Devices
                     // Offline children are only marked unavailable and are not handed the state.
                     d.isAvailable = isOnline;
                     if (!isOnline) continue;
-                    (d as HomeWizardMeter)?.anu(state);
+                    (d as HomeWizardMeter)?.UpdateFromMeasurement(state);
                     // The socket gets the flags from the same read; either flag is null when no
                     // features reply came.
-                    if (d == Socket) Socket.any(powerOn, cycles);
+                    if (d == Socket) Socket.UpdateSwitchState(powerOn, cycles);
                 }
 
                 foreach (SOLNOTECBaseDevice d in Devices)
@@ -524,14 +524,14 @@ namespace SOLNOTEC.Devices
                 if (answered && status == 200 && isSocket())
                     flagsText = httpV2.getString("/api/v2/features", 1);
             }
-            // A 401 drops the token and hands the unit to Owner.fpz. The method returns true so
+            // A 401 drops the token and hands the unit to Owner.setToken. The method returns true so
             // the unit counts as reachable, but without a state it stays offline unless v1
             // supplies one.
             if (status == 401)
             {
                 log?.Invoke("HomeWizard v2 read " + Address + " token no longer valid");
                 setToken(string.Empty);
-                Owner.fpz(this);
+                Owner.setToken(this);
                 return true;
             }
             if (!answered) return false;
@@ -642,7 +642,7 @@ namespace SOLNOTEC.Devices
             string firmware = device.Value<string>("firmware_version") ?? string.Empty;
             if (firmware != string.Empty) setFirmware(firmware);
             // Once the serial is known, the owner may hold a token for it.
-            if (Serial != string.Empty && !isPaired) setToken(Owner.amf(this));
+            if (Serial != string.Empty && !isPaired) setToken(Owner.getToken(this));
         }
 
         JObject parse(string response)
@@ -731,7 +731,7 @@ namespace SOLNOTEC.Devices
                     if (externalSerial == string.Empty) continue;
                     // Skips an external meter already present for this serial, so repeated polls
                     // never add the same one twice.
-                    if (devices.OfType<HomeWizardMeter>().Any(m => m.Role == HomeWizardRole.external && cleanSerial(m.Serial) == externalSerial)) continue;
+                    if (devices.OfType<HomeWizardMeter>().Any(m => m.Role == HomeWizardRole.external && cleanSerial(m.ExternalId) == externalSerial)) continue;
                     HomeWizardMeter meter = new HomeWizardMeter(this, HomeWizardRole.external, externalSerial) { onConsole = log };
                     devices.Add(meter);
                 }
@@ -778,11 +778,11 @@ namespace SOLNOTEC.Devices
                               : $"HTTP {status}";
                 Owner.onError?.Invoke("HomeWizard " + Name + " at " + Key + " API v1 " + (enabled ? "ON" : "OFF") + " failed: " + reason);
                 log?.Invoke($"HomeWizard v1 set {Address} {status} {response}");
-                if (Socket != null) Owner.amf(Socket);
+                if (Socket != null) Owner.update(Socket);
             }
-            // Owner.amg is called after every attempt that reached a connection, successful or
+            // Owner.pairUnit is called after every attempt that reached a connection, successful or
             // not.
-            Owner.amg(this);
+            Owner.pairUnit(this);
             return succeeded;
         }
     }

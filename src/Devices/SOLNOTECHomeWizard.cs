@@ -464,7 +464,7 @@ namespace SOLNOTEC.Devices
                 // the address:port key is used only when the serial is empty or unknown.
                 u = unitList.FirstOrDefault(x => x.Serial != string.Empty && x.Serial == serial);
                 if (u == null)
-                    u = unitList.FirstOrDefault(x => x.Key == address + ":" + port);
+                    u = unitList.FirstOrDefault(x => x.Key == (port > 0 ? address + ":" + port : address));
                 if (u == null)
                 {
                     u = new HomeWizardUnit(this, serial, address, port, product, fallback);
@@ -473,7 +473,7 @@ namespace SOLNOTEC.Devices
                 }
             }
 
-            u.setAddress(serial, address, port, product, fallback, v1, v2);
+            u.updateFromDiscovery(serial, address, port, product, fallback, v1, v2);
 
             if (!u.isPaired)
                 u.setToken(getToken(u));
@@ -531,7 +531,7 @@ namespace SOLNOTEC.Devices
                     if (disposing) return;
                     // Pairing runs outside pollingLock; the lock is taken only to store the token
                     // and refresh devices after a successful pairing.
-                    if (!u.performPairing()) continue;
+                    if (!u.requestToken()) continue;
 
                     lock (pollingLock)
                     {
@@ -578,7 +578,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("devices: " + u);
 
-            var all = u.updateDevices();
+            var all = u.poll();
             setdevices(u);
             // update only reports devices registered in childList, so devices not yet added are
             // skipped.

@@ -99,8 +99,9 @@ namespace SOLNOTEC.License
             foreach (String label in new[] { @"Firmware Version", @"Operating System" })
             {
                 // The labels are tried in order and the first match wins; \D+ skips the non-digit
-                // text between the label and the numbers.
-                z = Regex.Match(text ?? String.Empty, Regex.Escape(label) + @"\D+(\d+)\.(\d+)\.(\d+)");
+                // text between the label and the numbers. Group 1 is the whole version, groups 2
+                // and 3 its major and minor.
+                z = Regex.Match(text ?? String.Empty, Regex.Escape(label) + @"\D+((\d+)\.(\d+)\.\d+)");
                 if (z.Success) break;
             }
             return z;
