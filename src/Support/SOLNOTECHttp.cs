@@ -104,11 +104,8 @@ namespace SOLNOTEC.Support
                 using (var request = new HttpRequestMessage(method, url))
                 {
                     if (body != null) request.Content = new StringContent(body, Encoding.UTF8, contentType ?? "application/json");
-                    if (!string.IsNullOrEmpty(user))
-                    {
-                        request.Headers.Remove(cUserHeader);
-                        request.Headers.TryAddWithoutValidation(cUserHeader, user);
-                    }
+                    // A name given to the call takes the place of the one given to Link.
+                    if (!string.IsNullOrEmpty(user)) request.Headers.TryAddWithoutValidation(cUserHeader, user);
                     using (HttpResponseMessage response = client.SendAsync(request).GetAwaiter().GetResult())
                     {
                         Status = (int)response.StatusCode;
