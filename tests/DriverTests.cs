@@ -5,6 +5,7 @@
 using System.Linq;
 
 using HomeWizardStandIn;
+using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
 using Xunit;
 
@@ -103,6 +104,7 @@ namespace HomeWizard.Tests
 
             socket.setClose();
             Assert.True(socket.isOn);
+            Assert.Equal(SOLNOTECMoveState.isClosed, socket.state);
             Assert.Contains(d.updated, x => x.StartsWith("DeviceID:3c39e7000051,") && x.Contains("On:True"));
 
             u.command("lock on");

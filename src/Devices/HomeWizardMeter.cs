@@ -138,7 +138,7 @@ namespace SOLNOTEC.Devices
                 switch (Role)
                 {
                     case HomeWizardRole.water:
-                        var liters = ReadNumber(data, new string[] { "liter_m3" });
+                        var liters = ReadNumber(data, new string[] { "active_liter_lpm" });
                         if (liters.HasValue)
                         {
                             waterMeter.flowRate = Math.Round(liters.Value / cLitresPerGallon, 2);

@@ -64,7 +64,7 @@ namespace SOLNOTEC.Devices
 
             isOn = isOnState.Value;
             // The move state is set only here, from isOn, which keeps the two in step.
-            state = isOn ? SOLNOTECMoveState.isOpen : SOLNOTECMoveState.isClosed;
+            state = isOn ? SOLNOTECMoveState.isClosed : SOLNOTECMoveState.isOpen;
         }
 
         public override void setClose()
