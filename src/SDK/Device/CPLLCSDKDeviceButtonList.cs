@@ -30,19 +30,20 @@ namespace SOLNOTEC.SDK.Device
             return new CPLLCSDKExtensionUIButtonList(owner, device.coverType, 1, item, number);
         }
 
-        protected SOLNOTECBaseDevice bld()
+        protected ICPLLCOwner Owner
         {
-            return device;
+            get
+            {
+                return owner;
+            }
         }
 
-        protected ICPLLCOwner fsn()
+        protected SOLNOTECListButtonsDevice Device
         {
-            return owner;
-        }
-
-        protected SOLNOTECListButtonsDevice fso()
-        {
-            return device;
+            get
+            {
+                return device;
+            }
         }
     }
 }

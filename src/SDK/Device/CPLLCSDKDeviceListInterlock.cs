@@ -17,9 +17,9 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         protected override SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke(string.Format(  "{0} create sig list (interlock) for '{1}', {2}", bld().Name, item, number));
+            onConsole?.Invoke(string.Format(  "{0} create sig list (interlock) for '{1}', {2}", Device.Name, item, number));
 
-            return new SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIListInterlock(fsn(), fso().coverType, 100, item, number);
+            return new SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIListInterlock(Owner, Device.coverType, 100, item, number);
         }
 
         public string Current
@@ -37,7 +37,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public void setMode(string mode)
         {
-            onConsole?.Invoke("setMode(mode) " + bld().Name + " mode=" + mode);
+            onConsole?.Invoke("setMode(mode) " + Device.Name + " mode=" + mode);
 
             (_list as SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
 
