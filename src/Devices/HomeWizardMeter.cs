@@ -32,9 +32,9 @@ namespace SOLNOTEC.Devices
         private HomeWizardRole _Role;
         private string _ExternalId = string.Empty;
 
-        internal HomeWizardMeter(HomeWizardUnit board, HomeWizardRole role, string externalId = "")
+        internal HomeWizardMeter(HomeWizardUnit unit, HomeWizardRole role, string externalId = "")
         {
-            Unit = board;
+            Unit = unit;
             Role = role;
             // A null external id is stored as empty, so the ID concatenation and
             // MatchesExternalMeter always work on a string.
@@ -44,11 +44,11 @@ namespace SOLNOTEC.Devices
             hasPolling = false;
             isReadOnly = true;
             Manufacturer = "HomeWizard";
-            Model = board.ProductType;
-            FirmwareVersion = board.Firmware;
-            SerialNumber = board.Serial;
-            MAC = board.Serial.ToUpperInvariant();
-            Address = board.Address;
+            Model = unit.ProductType;
+            FirmwareVersion = unit.Firmware;
+            SerialNumber = unit.Serial;
+            MAC = unit.Serial.ToUpperInvariant();
+            Address = unit.Address;
 
             // IDs keep the serial as the base so several meters from one unit stay distinct: an
             // external meter with id abc on serial X gets X-EXTabc, and roles other than readings
@@ -56,16 +56,16 @@ namespace SOLNOTEC.Devices
             switch (role)
             {
                 case HomeWizardRole.readings:
-                    ID = board.Serial + "-MET";
-                    Name = board.Name + " - Meter";
+                    ID = unit.Serial + "-MET";
+                    Name = unit.Name + " - Meter";
                     break;
                 case HomeWizardRole.external:
-                    ID = board.Serial + "-EXT" + ExternalId;
-                    Name = board.Name + " - External Meter";
+                    ID = unit.Serial + "-EXT" + ExternalId;
+                    Name = unit.Name + " - External Meter";
                     break;
                 default:
-                    ID = board.Serial;
-                    Name = board.Name;
+                    ID = unit.Serial;
+                    Name = unit.Name;
                     break;
             }
 
@@ -143,10 +143,10 @@ namespace SOLNOTEC.Devices
                         {
                             waterMeter.flowRate = Math.Round(liters.Value / cLitresPerGallon, 2);
                         }
-                        var totalLiters = ReadNumber(data, new string[] { "total_liter_m3" });
-                        if (totalLiters.HasValue)
+                        var totalCubicMetres = ReadNumber(data, new string[] { "total_liter_m3" });
+                        if (totalCubicMetres.HasValue)
                         {
-                            ApplyWaterUsage(totalLiters.Value);
+                            ApplyWaterUsage(totalCubicMetres.Value);
                         }
                         break;
 
@@ -224,13 +224,13 @@ namespace SOLNOTEC.Devices
         /// this month's usage. Both are scaled by cGallonsPerM3 and rounded to one decimal, so 0.25
         /// gives 66.0.
         /// </summary>
-        private void ApplyWaterUsage(double liters)
+        private void ApplyWaterUsage(double cubicMetres)
         {
-            onConsole?.Invoke(string.Format("ApplyWaterUsage {0}: liters={1}", ID, liters));
+            onConsole?.Invoke(string.Format("ApplyWaterUsage {0}: liters={1}", ID, cubicMetres));
             double usageToday;
             double usageMonth;
 
-            Unit.Owner.energy(ID, liters, out usageToday, out usageMonth);
+            Unit.Owner.energy(ID, cubicMetres, out usageToday, out usageMonth);
 
             waterMeter.usageToday = Math.Round(usageToday * cGallonsPerM3, 1);
             waterMeter.usageMonth = Math.Round(usageMonth * cGallonsPerM3, 1);

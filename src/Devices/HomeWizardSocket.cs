@@ -14,19 +14,19 @@ namespace SOLNOTEC.Devices
         private HomeWizardUnit _Unit;
         private bool _isLocked;
 
-        internal HomeWizardSocket(HomeWizardUnit board)
+        internal HomeWizardSocket(HomeWizardUnit unit)
         {
-            Unit = board;
-            ID = board.Serial;
-            Name = board.Name;
+            Unit = unit;
+            ID = unit.Serial;
+            Name = unit.Name;
             hasTransition = false;
             hasPolling = false;
             Manufacturer = "HomeWizard";
-            Model = board.ProductType;
-            FirmwareVersion = board.Firmware;
-            SerialNumber = board.Serial;
-            MAC = board.Serial.ToUpperInvariant();
-            Address = board.Address;
+            Model = unit.ProductType;
+            FirmwareVersion = unit.Firmware;
+            SerialNumber = unit.Serial;
+            MAC = unit.Serial.ToUpperInvariant();
+            Address = unit.Address;
             isInitialized = true;
         }
 
