@@ -173,7 +173,6 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("setToken: " + u);
 
-            string tok;
             lock (accessLock)
             {
                 // When the serial already maps to a different token, every key holding that old
@@ -198,8 +197,7 @@ namespace SOLNOTEC.Devices
 
             // The tokens string is built after accessLock is released, because the getter takes
             // the lock itself.
-            tok = tokens;
-            onTokens?.Invoke(tok);
+            onTokens?.Invoke(tokens);
 
             // An empty token means the unit must be paired again, so the search poll is restarted
             // to retry pairing every cPairSeconds.
@@ -249,21 +247,21 @@ namespace SOLNOTEC.Devices
         /// Turns a cumulative meter reading into usage since the start of the current day and
         /// month, rebasing when a new day or month begins.
         /// </summary>
-        internal void energy(string serial, double v, out double day, out double month)
+        internal void energy(string id, double v, out double day, out double month)
         {
-            onConsole?.Invoke("energyResetting: " + serial + "[" + v + "]");
+            onConsole?.Invoke("energyResetting: " + id + "[" + v + "]");
 
             DateTime now = DateTime.Now;
             string d = now.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
             string m = now.ToString("yyyyMM", CultureInfo.InvariantCulture);
-            bool s = false;
+            bool rebased = false;
 
             lock (accessLock)
             {
-                if (!baselineMap.TryGetValue(serial, out Baseline b))
+                if (!baselineMap.TryGetValue(id, out Baseline b))
                 {
                     b = new Baseline();
-                    baselineMap[serial] = b;
+                    baselineMap[id] = b;
                 }
 
                 // A reading below either stored baseline means the counter went backwards, so both
@@ -280,14 +278,14 @@ namespace SOLNOTEC.Devices
                 {
                     b.day = d;
                     b.value = v;
-                    s = true;
+                    rebased = true;
                 }
 
                 if (b.month != m)
                 {
                     b.month = m;
                     b.monthValue = v;
-                    s = true;
+                    rebased = true;
                 }
 
                 day = v - b.value;
@@ -295,9 +293,8 @@ namespace SOLNOTEC.Devices
             }
 
             // Baselines are published only when a day or month was rebased, not on every reading.
-            if (!s) return;
-            string baselineText = baselines;
-            onBaselines?.Invoke(baselineText);
+            if (!rebased) return;
+            onBaselines?.Invoke(baselines);
         }
 
         public void Link(IEnumerable<string> addresses = null)
@@ -420,11 +417,11 @@ namespace SOLNOTEC.Devices
                         // The serial, product_type and product_name TXT values may be absent;
                         // missing ones become empty strings.
                         s.Txt.TryGetValue("serial", out string serial);
-                        s.Txt.TryGetValue("product_type", out string product);
-                        s.Txt.TryGetValue("product_name", out string fallback);
+                        s.Txt.TryGetValue("product_type", out string productType);
+                        s.Txt.TryGetValue("product_name", out string productName);
 
                         // v1 and v2 record which service type advertised the unit.
-                        scanUnit(serial ?? string.Empty, s.Address ?? string.Empty, 0, product ?? string.Empty, fallback ?? string.Empty, service == serviceV1, service == serviceV2);
+                        scanUnit(serial ?? string.Empty, s.Address ?? string.Empty, 0, productType ?? string.Empty, productName ?? string.Empty, service == serviceV1, service == serviceV2);
                     }
                 }
 
@@ -446,9 +443,9 @@ namespace SOLNOTEC.Devices
         /// Finds or creates the unit for an address, refreshes its details and, for an unpaired
         /// unit, loads any stored token.
         /// </summary>
-        private void scanUnit(string serial, string address, int port, string product, string fallback, bool v1, bool v2)
+        private void scanUnit(string serial, string address, int port, string productType, string productName, bool v1, bool v2)
         {
-            onConsole?.Invoke("scanUnit: serial=[" + serial + "] address[" + address + "] port[" + port + "] product[" + product + "] fallback[" + fallback + "] v1[" + v1 + "] v2[" + v2 + "]");
+            onConsole?.Invoke("scanUnit: serial=[" + serial + "] address[" + address + "] port[" + port + "] product[" + productType + "] fallback[" + productName + "] v1[" + v1 + "] v2[" + v2 + "]");
             if (address == string.Empty) return;
             if (disposing) return;
 
@@ -467,13 +464,13 @@ namespace SOLNOTEC.Devices
                     u = unitList.FirstOrDefault(x => x.Key == (port > 0 ? address + ":" + port : address));
                 if (u == null)
                 {
-                    u = new HomeWizardUnit(this, serial, address, port, product, fallback);
+                    u = new HomeWizardUnit(this, serial, address, port, productType, productName);
                     u.setConsole(onConsole);
                     unitList.Add(u);
                 }
             }
 
-            u.updateFromDiscovery(serial, address, port, product, fallback, v1, v2);
+            u.updateFromDiscovery(serial, address, port, productType, productName, v1, v2);
 
             if (!u.isPaired)
                 u.setToken(getToken(u));
@@ -579,12 +576,12 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("devices: " + u);
 
             var all = u.poll();
-            setdevices(u);
+            setDevices(u);
             // update only reports devices registered in childList, so devices not yet added are
             // skipped.
             foreach (var d in all) update(d);
         }
-        private void setdevices(HomeWizardUnit u)
+        private void setDevices(HomeWizardUnit u)
         {
             onConsole?.Invoke("setdevices: " + u);
 
