@@ -732,8 +732,7 @@ namespace SOLNOTEC.Devices
                     // Skips an external meter already present for this serial, so repeated polls
                     // never add the same one twice.
                     if (devices.OfType<HomeWizardMeter>().Any(m => m.Role == HomeWizardRole.external && cleanSerial(m.ExternalId) == cleanSerial(externalSerial))) continue;
-                    HomeWizardMeter meter = new HomeWizardMeter(this, HomeWizardRole.external, externalSerial) { onConsole = log };
-                    devices.Add(meter);
+                    devices.Add(new HomeWizardMeter(this, HomeWizardRole.external, externalSerial) { onConsole = log });
                 }
             }
         }
