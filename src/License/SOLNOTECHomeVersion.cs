@@ -95,16 +95,16 @@ namespace SOLNOTEC.License
         {
             onConsole?.Invoke("SOLNOTECHomeVersion parsing");
             // Firmware label, then the three-part version that must follow it.
-            Match z = Match.Empty;
+            Match found = Match.Empty;
             foreach (String label in new[] { @"Firmware Version", @"Operating System" })
             {
                 // The labels are tried in order and the first match wins; \D+ skips the non-digit
                 // text between the label and the numbers. Group 1 is the whole version, groups 2
                 // and 3 its major and minor.
-                z = Regex.Match(text ?? String.Empty, Regex.Escape(label) + @"\D+((\d+)\.(\d+)\.\d+)");
-                if (z.Success) break;
+                found = Regex.Match(text ?? String.Empty, Regex.Escape(label) + @"\D+((\d+)\.(\d+)\.\d+)");
+                if (found.Success) break;
             }
-            return z;
+            return found;
         }
     }
 }
